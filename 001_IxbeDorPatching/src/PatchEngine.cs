@@ -90,10 +90,10 @@ public sealed class PatchEngine
                 cancellationToken.ThrowIfCancellationRequested();
                 string destination = PathSecurity.ResolveUnderRoot(stage, file.Path, true);
                 Directory.CreateDirectory(Path.GetDirectoryName(destination));
-                await using Stream input = await _http.OpenAsync(file.Blob, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                using Stream input = await _http.OpenAsync(file.Blob, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 // CreateNew makes the copy fail rather than overwrite if two manifest entries
                 // resolve to the same staged path.
-                await using FileStream output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 131072, FileOptions.WriteThrough | FileOptions.SequentialScan | FileOptions.Asynchronous);
+                using FileStream output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 131072, FileOptions.WriteThrough | FileOptions.SequentialScan | FileOptions.Asynchronous);
                 var (copiedBytes, digest) = await FileIntegrity.CopyAndHashAsync(input, output, file.Size, null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 done += copiedBytes;
                 progress?.Report(new PatchProgress(PatchPhase.Downloading, file.Path, i + 1, changes.Count, done, totalBytes));

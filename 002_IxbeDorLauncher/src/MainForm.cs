@@ -489,7 +489,7 @@ sealed class MainForm : Form
             PatchPhase.Checking => Local("Проверка: " + value.Path, "Checking: " + value.Path),
             PatchPhase.Downloading => Local("Загрузка: " + value.Path, "Downloading: " + value.Path),
             PatchPhase.Installing => Local("Установка: " + value.Path, "Installing: " + value.Path),
-            PatchPhase.Recovery => Local("Откат незавершённого обновления…", "Rolling back an incomplete update…"),
+            PatchPhase.RollingBack => Local("Откат незавершённого обновления…", "Rolling back an incomplete update…"),
             _ => Local("Готово", "Done")
         };
         if (value.BytesTotal > 0)
@@ -545,7 +545,7 @@ sealed class MainForm : Form
             GameProcessGuard.EnsureGameNotRunning(_root);
             // Locale must exist before the game loads, but DNS refreshes every launch.
             await ClientLocale.ApplyAtomicallyAsync(_root, _config.Language, _lifetime.Token);
-            var endpoints = await Dns.GetHostAddressesAsync("game.server.example", _lifetime.Token);
+            var endpoints = await Dns.GetHostAddressesAsync("game.server.example").WaitAsync(_lifetime.Token);
             // Only IPv4 addresses are used. Sorting them by their text form makes the choice the
             // same on every launch when DNS returns several records in varying order.
             var address = endpoints.Where(x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
