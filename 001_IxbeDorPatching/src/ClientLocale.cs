@@ -13,8 +13,8 @@ public static class ClientLocale
         reason = null;
         if (!IsSupportedCulture(culture))
             reason = "Язык не поддерживается: " + culture;
-        else if (!Directory.Exists(PackDirectory(root, culture)) ||
-                 !Directory.EnumerateFiles(PackDirectory(root, culture), "*", SearchOption.AllDirectories).Any())
+        else if (PackDirectory(root, culture) is var pack &&
+                 (!Directory.Exists(pack) || !Directory.EnumerateFiles(pack, "*", SearchOption.AllDirectories).Any()))
             reason = "Языковой пакет не найден или пуст: locale/" + culture;
         return reason is null;
     }
