@@ -64,7 +64,8 @@ public static class NativeMetadata
         {
             // Non-integer, fractional or out-of-range counts, including null, are rejected rather
             // than dropped.
-            if (!rawOnline.TryGetInt32(out var value) || value is < 0 or > 1_000_000)
+            if (rawOnline.ValueKind != JsonValueKind.Number ||
+                !rawOnline.TryGetInt32(out var value) || value is < 0 or > 1_000_000)
                 throw new InvalidDataException("Некорректный онлайн.");
             online = value;
         }

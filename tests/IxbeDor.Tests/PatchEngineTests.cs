@@ -66,10 +66,12 @@ public class PatchEngineTests : TempRootTest
         Write("data/a.txt", "old");
         Write("stage/a.txt", "new");
         Write("stage/b.txt", "added");
-        // An install that stopped after two files, before its commit.
+        Write("stage/a2.txt", "newer");
+        // An install that stopped after three files, one path twice, before its commit.
         var journal = await PatchJournal.CreateAsync(Root, CancellationToken.None);
         await journal.InstallAsync("data/a.txt", PathOf("stage/a.txt"), CancellationToken.None);
         await journal.InstallAsync("data/b.txt", PathOf("stage/b.txt"), CancellationToken.None);
+        await journal.InstallAsync("data/a.txt", PathOf("stage/a2.txt"), CancellationToken.None);
 
         var (_, changes) = await server.Engine(Root).CheckAsync(repair: false);
 
