@@ -47,13 +47,13 @@ public sealed class PatchJournal
         var backup = PathSecurity.ResolveUnderRoot(_backupRoot, relativePath, allowLeafSymlink: true);
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         PathSecurity.EnsureNoReparsePoints(_root, Path.GetDirectoryName(destination)!);
+        var hadOriginal = File.Exists(destination);
         // A path installed earlier in this session already has its original in the backup; the
         // file now at destination is that earlier install, so it is deleted rather than backed up.
-        var replacesEarlier = File.Exists(destination) && File.Exists(backup);
-        var hadOriginal = File.Exists(destination) && !replacesEarlier;
+        var replacesEarlier = hadOriginal && File.Exists(backup);
         // The entry is persisted before the original is moved, so a crash between the two moves
         // still leaves a record pointing at the backup.
-        _state.Entries.Add(new JournalEntry(relativePath, hadOriginal, false));
+        _state.Entries.Add(new JournalEntry(relativePath, hadOriginal && !replacesEarlier, false));
         await SaveAsync(cancellationToken).ConfigureAwait(false);
         if (replacesEarlier)
         {
