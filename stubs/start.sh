@@ -42,7 +42,7 @@ sed -e "s#@SERVED@#$stubs/patch-server#g" -e "s#@RUN@#$run#g" "$stubs/nginx.conf
 nginx -c "$run/nginx.conf"
 trap 'nginx -c "$run/nginx.conf" -s stop' EXIT
 
-dotnet build "$repo/002_IxbeDorLauncher/IxbeDor.Launcher.csproj" -c Release -o "$game" -v quiet -nologo
+dotnet build "$repo/IxbeDor.Launcher/IxbeDor.Launcher.csproj" -c Release -o "$game" -v quiet -nologo
 cp -r "$stubs/game/." "$game/"
 cd "$game"
 if [ -n "${DISPLAY:-}" ]; then
