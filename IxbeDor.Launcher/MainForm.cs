@@ -401,8 +401,8 @@ sealed class MainForm : Form
         {
             // Both requests start before either is awaited, so news and status download at the
             // same time. Each response is capped at 128 * 1024 = 131072 bytes.
-            var newsTask = _http.GetBytesAsync("news.json", 128 * 1024, _lifetime.Token);
-            var statusTask = _http.GetBytesAsync("status.json", 128 * 1024, _lifetime.Token);
+            var newsTask = _http.GetBytesAsync(PatchConstants.NewsName, PatchConstants.MaxMetadataBytes, _lifetime.Token);
+            var statusTask = _http.GetBytesAsync(PatchConstants.StatusName, PatchConstants.MaxMetadataBytes, _lifetime.Token);
             var items = NativeMetadata.ParseNews(await newsTask);
             _news.Text = string.Join("\r\n\r\n", items.Select(FormatNewsItem));
             var status = NativeMetadata.ParseStatus(await statusTask);

@@ -25,8 +25,8 @@ public sealed class PatchEngine
         // apply both start from files that are whole.
         await PatchJournal.RecoverAllAsync(_root, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         PatchState state = PatchStateStore.Load(_root);
-        byte[] manifestBytes = await _http.GetBytesAsync("manifest.json", 8388608L, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        byte[] signature = await _http.GetBytesAsync("manifest.sig", 1024L, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        byte[] manifestBytes = await _http.GetBytesAsync(PatchConstants.ManifestName, PatchConstants.MaxManifestBytes, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        byte[] signature = await _http.GetBytesAsync(PatchConstants.SignatureName, PatchConstants.MaxSignatureBytes, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         // The last installed sequence is passed in so that verification can reject a manifest
         // older than the installed one.
         PatchManifest manifest = ManifestSecurity.VerifyAndParse(manifestBytes, signature, _publicKeyPem, DateTimeOffset.UtcNow, state.Sequence);
