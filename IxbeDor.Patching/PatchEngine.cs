@@ -89,8 +89,8 @@ public sealed class PatchEngine
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string destination = PathSecurity.ResolveUnderRoot(stage, file.Path, true);
-                Directory.CreateDirectory(Path.GetDirectoryName(destination));
-                using Stream input = await _http.OpenAsync(file.Blob, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                using Stream input = await _http.OpenAsync(file.Blob!, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 // CreateNew makes the copy fail rather than overwrite if two manifest entries
                 // resolve to the same staged path.
                 using FileStream output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 131072, FileOptions.WriteThrough | FileOptions.SequentialScan | FileOptions.Asynchronous);

@@ -13,7 +13,7 @@ public sealed record PatchResult(
 
 public sealed record PatchProgress(
     PatchPhase Phase,
-    string Path,
+    string? Path,
     int FilesComplete,
     int FilesTotal,
     long BytesComplete,
