@@ -10,7 +10,7 @@ internal sealed class HighContrastButton : Button
 
 	protected override void OnPaint(PaintEventArgs eventArgs)
 	{
-		if (base.Enabled)
+		if (Enabled)
 		{
 			base.OnPaint(eventArgs);
 			return;
@@ -18,8 +18,8 @@ internal sealed class HighContrastButton : Button
 		// Disabled buttons skip the system paint and draw their own lighter text, keeping the
 		// label readable; text is single-line, inset and ellipsized.
 		eventArgs.Graphics.Clear(BackColor);
-		ControlPaint.DrawBorder(eventArgs.Graphics, base.ClientRectangle, Color.FromArgb(91, 137, 160), ButtonBorderStyle.Solid);
-		Rectangle bounds = Rectangle.Inflate(base.ClientRectangle, -6, -3);
+		ControlPaint.DrawBorder(eventArgs.Graphics, ClientRectangle, Color.FromArgb(91, 137, 160), ButtonBorderStyle.Solid);
+		Rectangle bounds = Rectangle.Inflate(ClientRectangle, -6, -3);
 		TextRenderer.DrawText(eventArgs.Graphics, Text, Font, bounds, Color.FromArgb(205, 222, 232), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
 	}
 }

@@ -1,6 +1,6 @@
 namespace IxbeDor.Patching;
 
-public sealed record JournalEntry : IEquatable<JournalEntry>
+public sealed record JournalEntry
 {
     public string RelativePath { get; init; } = default!;
 

@@ -3,7 +3,7 @@ namespace IxbeDor.Patching;
 /// <summary>
 /// Id names the journal and Entries lists its files in the order they were installed.
 /// </summary>
-public sealed record JournalState : IEquatable<JournalState>
+public sealed record JournalState
 {
     public string Id { get; init; } = default!;
 

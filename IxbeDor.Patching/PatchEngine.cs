@@ -17,7 +17,7 @@ public sealed class PatchEngine
         _root = Path.GetFullPath(gameRoot);
     }
 
-    public async Task<(PatchManifest, IReadOnlyList<ManifestFile>)> CheckAsync(bool repair, IProgress<PatchProgress>? progress = null, CancellationToken cancellationToken = default(CancellationToken))
+    public async Task<(PatchManifest, IReadOnlyList<ManifestFile>)> CheckAsync(bool repair, IProgress<PatchProgress>? progress = null, CancellationToken cancellationToken = default)
     {
         Directory.CreateDirectory(_root);
         using FileStream updateLock = GameProcessGuard.AcquireUpdateLock(_root);
@@ -73,13 +73,13 @@ public sealed class PatchEngine
         return (manifest, changes);
     }
 
-    public async Task<PatchResult> ApplyAsync(PatchManifest manifest, IReadOnlyList<ManifestFile> changes, IProgress<PatchProgress>? progress = null, CancellationToken cancellationToken = default(CancellationToken))
+    public async Task<PatchResult> ApplyAsync(PatchManifest manifest, IReadOnlyList<ManifestFile> changes, IProgress<PatchProgress>? progress = null, CancellationToken cancellationToken = default)
     {
         using FileStream updateLock = GameProcessGuard.AcquireUpdateLock(_root);
         await PatchJournal.RecoverAllAsync(_root, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         string stage = Path.Combine(_root, ".patch", $"stage-{Guid.NewGuid():N}");
         Directory.CreateDirectory(stage);
-        long totalBytes = changes.Sum((ManifestFile x) => x.Size);
+        long totalBytes = changes.Sum(x => x.Size);
         long done = 0L;
         List<(ManifestFile File, string StagedPath)> staged = new List<(ManifestFile, string)>();
         try
