@@ -18,7 +18,7 @@ public static class ServerSetPatcher
     /// Latin-1 maps each byte to one character and back, so every byte other than the addresses
     /// stays as it was, whatever the file's code page.
     /// </summary>
-    private static readonly Encoding Bytes = Encoding.GetEncoding(28591);
+    private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
     public static async Task PatchFileAtomicallyAsync(string root, IPAddress address, CancellationToken cancellationToken)
     {
@@ -27,10 +27,10 @@ public static class ServerSetPatcher
         var path = PathSecurity.ResolveUnderRoot(root, "system/serverset.txt", allowLeafSymlink: false);
         if (!File.Exists(path))
             throw new FileNotFoundException("Не найден system/serverset.txt.", path);
-        var text = Bytes.GetString(await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false));
+        var text = Latin1.GetString(await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false));
         if (!Ipv4.IsMatch(text))
             throw new InvalidDataException("В system/serverset.txt нет IPv4-адреса.");
         var patched = Ipv4.Replace(text, address.ToString());
-        await AtomicFile.WriteAsync(path, Bytes.GetBytes(patched), cancellationToken).ConfigureAwait(false);
+        await AtomicFile.WriteAsync(path, Latin1.GetBytes(patched), cancellationToken).ConfigureAwait(false);
     }
 }
